@@ -1,0 +1,16 @@
+using Celeste.Mod;
+using Celeste.Mod.Meta;
+using Microsoft.Xna.Framework;
+using Monocle;
+
+namespace Celeste.Mod.AutoPlayAIZO
+{
+    /// <summary>
+    /// Background music choices offered by the mod.
+    /// </summary>
+    public enum AutoPlayMusic
+    {
+        AIZO,
+        RainLove
+    }
+}

@@ -19,7 +19,6 @@ public class JobTests : Host {
         Assert.Equal("event:/music/lvl1 (playing)", Music);
         Enter("3");
         Assert.Null(Song);
-        Module.Load();
     }
 
     [Fact]

@@ -18,9 +18,8 @@ namespace Monocle {
         public static Scene Scene {
             get => scene;
             set {
-                var old = scene;
+                scene?.End(value);
                 scene = value;
-                old?.End(value);
             }
         }
     }

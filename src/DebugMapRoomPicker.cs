@@ -267,7 +267,7 @@ internal sealed class DebugMapRoomPicker
         string text = Dialog.Clean("autoplayaizo_debug_map_instructions");
         Vector2 size = ActiveFont.Measure(text) * 0.6f;
         // Anchors the text box 24 pixels from the left and bottom edges of the view.
-        Vector2 position = new Vector2(24f, Engine.ViewHeight - size.Y - 24f);
+        Vector2 position = new Vector2(24f, Engine.Height - size.Y - 24f);
         Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, DepthStencilState.None, RasterizerState.CullNone, null, Engine.ScreenMatrix);
         Draw.Rect(position.X - 12f, position.Y - 8f, size.X + 24f, size.Y + 16f, Color.Black * 0.8f);
         ActiveFont.DrawOutline(text, position, Vector2.Zero, Vector2.One * 0.6f, Color.White, 2f, Color.Black);

@@ -9,8 +9,13 @@ namespace Monocle {
     public static class Engine {
         private static Scene scene;
 
-        public static Matrix ScreenMatrix = Matrix.Identity;
-        public static int ViewHeight = 1080;
+        public const int Height = 1080;
+        public static int ViewHeight = Height;
+
+        /// <summary>
+        /// Scales the game's 1080 pixel high screen space to the window's view.
+        /// </summary>
+        public static Matrix ScreenMatrix => Matrix.CreateScale(ViewHeight / (float) Height);
 
         /// <summary>
         /// Switching ends the old scene first, as Monocle does at the end of a frame.

@@ -40,6 +40,7 @@ public abstract class Host : IDisposable {
     public void Dispose() {
         Module.Unload();
         Engine.Scene = null;
+        Engine.ViewHeight = Engine.Height;
         Audio.SetMusic(null);
         Audio.Instances.ToList().ForEach(instance => instance.release());
         Directory.Delete(Saves, true);

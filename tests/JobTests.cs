@@ -35,7 +35,12 @@ public class JobTests : Host {
     public void ARoomClickedOnTheDebugMapIsSavedForItsChapterSide() {
         var level = Enter("1");
         Entry(Menu(), "modoptions_autoplayaizo_select_room").ConfirmPressed();
-        Click(OpenMap("1", "2", "3"), 96, 12);
+        var map = OpenMap("1", "2", "3");
+        Engine.ViewHeight = 720;
+        map.Render();
+        // The instructions box ends 16 pixels above the bottom of the 1080 pixel screen space.
+        Assert.Contains("draw rect {R:0 G:0 B:0 A:204} at (12, 1009.6) size 729.60004 x 54.4", Log.ToString());
+        Click(map, 96, 12);
 
         Assert.Same(level.Session, Assert.IsType<LevelLoader>(Engine.Scene).Session);
         Assert.Equal("3", Module.ModSettings.GetTargetRoom(SideA).Room);

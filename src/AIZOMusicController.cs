@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
-using Celeste;
 using FMOD.Studio;
 using Monocle;
-using MonoMod.Utils;
-using Player = Celeste.Player;
 
 namespace Celeste.Mod.AutoPlayAIZO {
     /// <summary>

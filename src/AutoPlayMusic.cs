@@ -1,8 +1,3 @@
-using Celeste.Mod;
-using Celeste.Mod.Meta;
-using Microsoft.Xna.Framework;
-using Monocle;
-
 namespace Celeste.Mod.AutoPlayAIZO
 {
     /// <summary>

@@ -1,6 +1,3 @@
-using Celeste.Mod;
-using Monocle;
-
 namespace Celeste.Mod.AutoPlayAIZO
 {
     /// <summary>

@@ -110,8 +110,3 @@ namespace On.Celeste.Editor {
             Chain(LoadLevel, orig, (hook, next) => (s, l, a) => ((hook_LoadLevel) hook)(next, s, l, a))(self, level, at);
     }
 }
-
-// Placeholder, so that the mod's `using MonoMod.Utils;` compiles.
-namespace MonoMod.Utils {
-    public class DynamicData { }
-}

@@ -105,8 +105,3 @@ namespace Celeste.Mod {
         public static void Log(LogLevel level, string tag, string message) => Console.WriteLine($"[{tag}] {message}");
     }
 }
-
-// Placeholder, so that the mod's `using Celeste.Mod.Meta;` compiles.
-namespace Celeste.Mod.Meta {
-    public class MapMeta { }
-}

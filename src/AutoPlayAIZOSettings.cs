@@ -60,11 +60,11 @@ namespace Celeste.Mod.AutoPlayAIZO {
             var debugEnabled = Celeste.PlayMode == Celeste.PlayModes.Debug;
             // Picking a room needs both an active level session and debug play mode; clearing
             // needs only a level.
-            var modDebugMode = inLevel && debugEnabled;
+            var canPickRoom = inLevel && debugEnabled;
             var area = inLevel ? level.Session.Area : AreaKey.None;
             var status = new TextMenu.SubHeader(GetStatusText(inLevel ? area : null), false);
             var pickButton = new TextMenu.Button(Dialog.Clean("modoptions_autoplayaizo_select_room")) {
-                Disabled = !modDebugMode
+                Disabled = !canPickRoom
             };
             var clearButton = new TextMenu.Button(Dialog.Clean("modoptions_autoplayaizo_clear_room")) {
                 Disabled = !inLevel || GetTargetRoom(area) == null
